@@ -1,5 +1,9 @@
-# FolderLift: Ordner oeffnen, Unterordner auflisten, analysieren.
+# FolderLift: Ordner oeffnen, Unterordner auflisten, analysieren, anmelden.
 # FolderLift.exe startet dieses Script mit seinem eigenen Ordner als Arbeitsverzeichnis.
+
+# Sign-in address; the browser gets ?redirect_uri=... appended. By default the sign-in
+# stand-in on this machine (stubs/SignIn.ps1).
+$SignInUrl = 'http://localhost:8400/authorize'
 
 Add-Type -Path (Get-ChildItem src\*.cs).FullName
 Add-Type -AssemblyName System.Windows.Forms
@@ -42,6 +46,25 @@ Add-Button 'Analysieren' {
     [FolderLift.Background]::Analyze($dir, $cts.Token, $null, $analyzed)
 }
 Add-Button 'Abbrechen' { if ($cts) { $cts.Cancel() } }
+
+# Sign-in: the browser is sent back to the LoopbackListener; the timer waits for it.
+$okHtml    = '<html><body><h1>Angemeldet</h1><p>Sie können dieses Fenster schließen.</p></body></html>'
+$errorHtml = '<html><body><h1>Anmeldung fehlgeschlagen</h1><p>Bitte in FolderLift erneut versuchen.</p></body></html>'
+$timer = [Windows.Forms.Timer]@{ Interval = 250 }
+$timer.Add_Tick({
+    if (-not $listener.Done) { return }
+    $timer.Stop()
+    $code = [FolderLift.LoopbackListener]::QueryValue($listener.Query, 'code')
+    $why = if ($listener.Error) { $listener.Error } else { [FolderLift.LoopbackListener]::QueryValue($listener.Query, 'error') }
+    $status.Text = if ($code) { 'Angemeldet' } else { "Anmeldung fehlgeschlagen: $why" }
+    $listener.Dispose()
+})
+Add-Button 'Anmelden' {
+    $script:listener = [FolderLift.LoopbackListener]::Start($okHtml, $errorHtml, 120)
+    Start-Process ($SignInUrl + '?redirect_uri=' + [Uri]::EscapeDataString("http://127.0.0.1:$($listener.Port)/"))
+    $status.Text = 'Anmeldung im Browser ...'
+    $timer.Start()
+}
 
 $path.Add_KeyDown({ if ($_.KeyCode -eq 'Enter') { $_.SuppressKeyPress = $true; Open-Folder $path.Text } })
 $list.Add_DoubleClick({ if ($list.SelectedItem) { Open-Folder $list.SelectedItem } })
