@@ -18,12 +18,12 @@ public class BackgroundTests
     static string Tree()
     {
         string root = Directory.CreateTempSubdirectory().FullName;
-        Directory.CreateDirectory(Path.Combine(root, "b/deep"));
-        Directory.CreateDirectory(Path.Combine(root, "A"));
+        Directory.CreateDirectory(Path.Combine(root, "B/deep"));
+        Directory.CreateDirectory(Path.Combine(root, "a"));
         File.WriteAllBytes(Path.Combine(root, "one"), new byte[3]);
-        File.WriteAllBytes(Path.Combine(root, "A/.hidden"), new byte[5]);
-        File.WriteAllBytes(Path.Combine(root, "b/deep/two"), new byte[7]);
-        Directory.CreateSymbolicLink(Path.Combine(root, "b/loop"), root);
+        File.WriteAllBytes(Path.Combine(root, "a/.hidden"), new byte[5]);
+        File.WriteAllBytes(Path.Combine(root, "B/deep/two"), new byte[7]);
+        Directory.CreateSymbolicLink(Path.Combine(root, "B/loop"), root);
         return root;
     }
 
@@ -34,7 +34,7 @@ public class BackgroundTests
         var (state, result, error) = Wait(done => Background.ListDirectories(root, "st", done));
         Assert.Null(error);
         Assert.Equal("st", state);
-        Assert.Equal(new[] { Path.Combine(root, "A"), Path.Combine(root, "b") }, (string[])result);
+        Assert.Equal(new[] { Path.Combine(root, "a"), Path.Combine(root, "B") }, (string[])result);
 
         (_, result, error) = Wait(done => Background.ListDirectories(Path.Combine(root, "none"), null, done));
         Assert.Null(result);

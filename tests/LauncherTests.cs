@@ -5,7 +5,7 @@ using Xunit;
 public class LauncherTests
 {
     // The repository's root, found from the test's output folder.
-    internal static readonly string Root = Path.GetFullPath(Path.Combine(System.AppContext.BaseDirectory, "../../../.."));
+    static readonly string Root = Path.GetFullPath(Path.Combine(System.AppContext.BaseDirectory, "../../../.."));
 
     [Fact]
     public void StartsTheFirstPowerShellOfVersion74OrNewerWithTheScript()
