@@ -1,5 +1,6 @@
 using System.Net;
 using System.Net.Http;
+using System.Net.Sockets;
 using System.Threading;
 using FolderLift;
 using Xunit;
@@ -23,6 +24,16 @@ public class LoopbackListenerTests
         Assert.True(SpinWait.SpinUntil(() => l.Done, 5000));
         Assert.Equal("a/b c", LoopbackListener.QueryValue(l.Query, "code"));
         Assert.Equal("", l.Error);
+    }
+
+    [Fact]
+    public void WaitsPastConnectionsThatSendNothingForTheRedirect()
+    {
+        using var l = LoopbackListener.Start("ok", "failed", 120);
+        using var silent = new TcpClient("127.0.0.1", l.Port); // stays open, so its read times out
+        new TcpClient("127.0.0.1", l.Port).Dispose(); // closes before sending a request
+        Assert.Equal("ok", Get(l, "/?code=1").Content.ReadAsStringAsync().Result);
+        Assert.Equal("1", LoopbackListener.QueryValue(l.Query, "code"));
     }
 
     [Fact]

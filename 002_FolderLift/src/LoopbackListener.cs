@@ -49,7 +49,11 @@ namespace FolderLift {
                     using (NetworkStream s = client.GetStream()) {
                         s.ReadTimeout = 5000;
                         var buf = new byte[8192];
-                        int n = s.Read(buf, 0, buf.Length);
+                        int n;
+                        try { n = s.Read(buf, 0, buf.Length); } catch (IOException) { n = 0; }
+                        // A connection that sends nothing before it closes or times out is no
+                        // redirect, so the wait goes on.
+                        if (n <= 0) continue;
                         // A single Read of at most 8192 bytes; only the request line is needed, so
                         // a partial read still works when that line fits.
                         string req = Encoding.ASCII.GetString(buf, 0, Math.Max(0, n));
