@@ -10,7 +10,7 @@ public class LauncherTests
     [Fact]
     public void StartsTheFirstPowerShellOfVersion74OrNewerWithTheScript()
     {
-        string launcher = Path.Combine(Root, "001_part/bin/Debug/net48");
+        string launcher = Path.Combine(Root, "Launcher/bin/Debug/net48");
         string old = Directory.CreateTempSubdirectory().FullName;
         // A PE file whose version is below 7.4 comes first on PATH and must be passed over.
         File.Copy(typeof(Assert).Assembly.Location, Path.Combine(old, "pwsh.exe"));
