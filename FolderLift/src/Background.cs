@@ -17,11 +17,11 @@ namespace FolderLift {
         }
 
         public static void ListDirectories(string path, object state, Action<object, object, string> done) {
-            Run(() => (object)Scanner.ListDirectories(path), state, done);
+            Run(() => Scanner.ListDirectories(path), state, done);
         }
 
         public static void Analyze(string path, CancellationToken token, object state, Action<object, object, string> done) {
-            Run(() => (object)Scanner.Analyze(path, token), state, done);
+            Run(() => Scanner.Analyze(path, token), state, done);
         }
     }
 }
