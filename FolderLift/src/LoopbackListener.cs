@@ -56,7 +56,7 @@ namespace FolderLift {
                         if (n <= 0) continue;
                         // A single Read of at most 8192 bytes; only the request line is needed, so
                         // a partial read still works when that line fits.
-                        string req = Encoding.ASCII.GetString(buf, 0, Math.Max(0, n));
+                        string req = Encoding.ASCII.GetString(buf, 0, n);
                         string line = req.Split('\n')[0]; // "GET /path?query HTTP/1.1"
                         string path = line.Split(' ').Length > 1 ? line.Split(' ')[1] : "/";
                         // Browsers ask for a favicon on their own, so it gets a 404 and the wait
